@@ -15,8 +15,9 @@ namespace WeltaDor.Sudoku {
             }
 
             SMSParser sms = new SMSParser(prm);
+            exitCode = sms.ExitCode;
 
-            // Always returns 0. The parser's ExitCode is not read here.
+            // Returns the parser's ExitCode: -1 when the setup or a message failed.
             return exitCode;
         }
     }

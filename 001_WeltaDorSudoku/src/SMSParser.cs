@@ -102,6 +102,14 @@ namespace WeltaDor.Sudoku {
         //-------------------------------------------------------------------------
         #region Public_Members
 
+        public SMSParser(string param) {
+            Parameter = param;
+            _TerminateAt = DateTime.Now.Add(_Maximum_WaitTime);
+            if (InitializeSMSInterceptor()) {
+                CheckForData();
+            }
+        }
+
         public string Parameter {
             set {
                 _ApplicationParam = value;
@@ -121,10 +129,12 @@ namespace WeltaDor.Sudoku {
 
         //-------------------------------------------------------------------------
         private void CheckForData() {
-            // Keeps pumping the message queue so the interceptor's MessageReceived event can run
-            // on this thread. The loop ends only when a handler or the setup sets _IsProcessed.
-            while (!_IsProcessed) {
+            // Keeps pumping the message queue every _LoopInterval_mm while the interceptor's
+            // MessageReceived event runs. The loop ends when a handler or the setup sets
+            // _IsProcessed, or when no further part came before _TerminateAt.
+            while (!_IsProcessed && DateTime.Now < _TerminateAt) {
                 Application.DoEvents();
+                System.Threading.Thread.Sleep(_LoopInterval_mm);
             }
 
             // The interceptor is disposed before exit so this process no longer holds it.
@@ -135,8 +145,8 @@ namespace WeltaDor.Sudoku {
         //-------------------------------------------------------------------------
         private string GetApplicationPath() {
             //----------------------------------
-            string applicationPath = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
-            // CodeBase gives the full path of the executable, and this keeps only its directory.
+            string applicationPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            // Location gives the full path of the executable, and this keeps only its directory.
             applicationPath = Path.GetDirectoryName(applicationPath);
 
             // Adds a trailing backslash so SMS_DROP_PATH can be concatenated straight onto the
