@@ -102,8 +102,9 @@ namespace Microsoft.WindowsMobile.PocketOutlook.MessageInterception {
 
         public void EnableApplicationLauncher(string applicationId) {
             _ApplicationId = applicationId;
-            Directory.CreateDirectory(Path.GetDirectoryName(RulePath(applicationId)));
-            File.WriteAllLines(RulePath(applicationId), new string[] {
+            string rule = RulePath(applicationId);
+            Directory.CreateDirectory(Path.GetDirectoryName(rule));
+            File.WriteAllLines(rule, new string[] {
                 "InterceptionAction=" + InterceptionAction,
                 "Property=" + MessageCondition.Property,
                 "ComparisonType=" + MessageCondition.ComparisonType,
