@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using WeltaDor.Sudoku;
 using Xunit;
 
@@ -55,10 +56,26 @@ namespace WeltaDor.Tests {
             Assert.Equal(new[] { "4.sms" }, Directory.GetFiles(Path.Combine(device, "Inbox")).Select(Path.GetFileName));
         }
 
+        /// <summary>
+        /// Runs the listening program; true when it ends within the given time with the exit code.
+        /// </summary>
+        private static bool RunEnds(TimeSpan within, int exitCode) {
+            Task<int> run = Task.Run(() => Run());
+            return run.Wait(within) && run.Result == exitCode;
+        }
+
         [Fact]
         public void BodyWithTooFewFieldsFails() {
-            Send(Device(), "1.sms", "AVSSDKU!42");
-            Assert.Equal(-1, Run());
+            string device = Device();
+            Send(device, "1.sms", "AVSSDKU!42!P!123456789!Y");
+            Send(device, "2.sms", "AVSSDKU!42");
+            Assert.True(RunEnds(TimeSpan.FromSeconds(60), -1));
+        }
+
+        [Fact]
+        public void RunEndsWhenTheNextPartNeverComes() {
+            Send(Device(), "1.sms", "AVSSDKU!42!P!123456789!Y");
+            Assert.True(RunEnds(TimeSpan.FromMinutes(3), 0));
         }
     }
 }

@@ -151,7 +151,7 @@ namespace WeltaDor.Sudoku {
 
             // Adds a trailing backslash so SMS_DROP_PATH can be concatenated straight onto the
             // result.
-            if (!applicationPath.Substring(0, applicationPath.Length - 1).Equals("\\")) {
+            if (!applicationPath.Substring(applicationPath.Length - 1).Equals("\\")) {
                 applicationPath += "\\";
             }
 
@@ -350,7 +350,8 @@ namespace WeltaDor.Sudoku {
 
                 // Expected body: reqID!uniqueID!reqType!data!quick, for example
                 // "AVSSDKU!42!P!data!Y". Fewer than five fields throws, and the error is recorded
-                // in ExitCode.
+                // in ExitCode; the flag is cleared first so such a message ends the run.
+                _IsNextComing = false;
                 string[] val = messageString.Split('!');
                 string reqID = val[0];
                 uniqueID = val[1];

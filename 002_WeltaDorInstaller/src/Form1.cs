@@ -193,7 +193,8 @@ namespace WeltaDor.Installer
             RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\ceappmgr.exe");
             if (regKey != null)
             {
-                String sActiveSyncPath = regKey.GetValue(null).ToString();
+                String sActiveSyncPath = regKey.GetValue(null) as String;
+                regKey.Close();
 
                 if (sActiveSyncPath != null)
                 {
@@ -209,6 +210,7 @@ namespace WeltaDor.Installer
                     {
                     }
                     while (! p.HasExited);
+                    p.Close();
                 }
             }
             else
@@ -249,13 +251,12 @@ namespace WeltaDor.Installer
 
             long FileSize = output.Length;
             
-            BinaryReader reader = new BinaryReader(output);
-            
-            BinaryWriter writer = new BinaryWriter(File.Create(path + fileName));
-            // ReadBytes takes an int, so the cast limits a resource to int.MaxValue bytes.
-            writer.Write(reader.ReadBytes((int)FileSize));
-            writer.Close();
-            reader.Close();
+            using (BinaryReader reader = new BinaryReader(output))
+            using (BinaryWriter writer = new BinaryWriter(File.Create(path + fileName)))
+            {
+                // ReadBytes takes an int, so the cast limits a resource to int.MaxValue bytes.
+                writer.Write(reader.ReadBytes((int)FileSize));
+            }
         }
         
 	}
