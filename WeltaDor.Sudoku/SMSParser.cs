@@ -52,7 +52,7 @@ namespace WeltaDor.Sudoku {
         /// </summary>
         private const int MAX_WAIT_TIME_MM = 2;
         /// <summary>
-        /// The value is in seconds. _LoopInterval_mm turns it into milliseconds, so 2 gives 2000.
+        /// The value is in seconds. _LoopInterval_ms turns it into milliseconds, so 2 gives 2000.
         /// </summary>
         private const int LOOP_INTERVAL_TIME_SS = 2;
 
@@ -74,7 +74,7 @@ namespace WeltaDor.Sudoku {
         /// </summary>
         private TimeSpan _Maximum_WaitTime = new TimeSpan(0, MAX_WAIT_TIME_MM, 0);
         private DateTime _TerminateAt;
-        private int _LoopInterval_mm = LOOP_INTERVAL_TIME_SS * 1000;
+        private int _LoopInterval_ms = LOOP_INTERVAL_TIME_SS * 1000;
 
         /// <summary>
         /// framework shell Executable API
@@ -129,12 +129,12 @@ namespace WeltaDor.Sudoku {
 
         //-------------------------------------------------------------------------
         private void CheckForData() {
-            // Keeps pumping the message queue every _LoopInterval_mm while the interceptor's
+            // Keeps pumping the message queue every _LoopInterval_ms while the interceptor's
             // MessageReceived event runs. The loop ends when a handler or the setup sets
             // _IsProcessed, or when no further part came before _TerminateAt.
             while (!_IsProcessed && DateTime.Now < _TerminateAt) {
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(_LoopInterval_mm);
+                System.Threading.Thread.Sleep(_LoopInterval_ms);
             }
 
             // The interceptor is disposed before exit so this process no longer holds it.
