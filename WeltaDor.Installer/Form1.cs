@@ -176,9 +176,7 @@ namespace WeltaDor.Installer
             {
                 stempath += Path.DirectorySeparatorChar;
             }
-            Assembly a = Assembly.GetExecutingAssembly();
-            string[] resources = a.GetManifestResourceNames();
-            
+
             TxtTempPath.Enabled = false;
             CmdBrowse.Enabled = false;
             CmdInstall.Enabled = false;

@@ -5,8 +5,6 @@ using WeltaDor.Sudoku;
 namespace WeltaDor.Sudoku {
     public class Program {
         static int Main(string[] args) {
-            int exitCode = 0;
-
             string prm = "";
             if (args.Length > 0)
             {
@@ -15,10 +13,9 @@ namespace WeltaDor.Sudoku {
             }
 
             SMSParser sms = new SMSParser(prm);
-            exitCode = sms.ExitCode;
 
             // Returns the parser's ExitCode: -1 when the setup or a message failed.
-            return exitCode;
+            return sms.ExitCode;
         }
     }
 }

@@ -201,11 +201,10 @@ namespace WeltaDor.Sudoku {
         /// <param name="inFilename"></param>
         /// <returns></returns>
         private string ModifyFilename(string inFilename) {
-            string outFilename = inFilename;
             // Strips characters that are not allowed in file names, because sender names and IDs
             // from the message become part of the file name. An input made only of these
             // characters becomes an empty string.
-            outFilename = outFilename.Replace("\\", "").
+            string outFilename = inFilename.Replace("\\", "").
                 Replace("/", "").
                 Replace(":", "").
                 Replace("*", "").
